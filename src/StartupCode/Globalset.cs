@@ -338,3 +338,16 @@ namespace Globals
         #endregion
     }
 }
+
+namespace GlobalSet
+{
+    /// <summary>
+    /// The application's database login and the key of its scripts and registration.
+    /// </summary>
+    public static class GlobalSet
+    {
+        public const string U = "ScheduFlowUser";
+        public const string P = "2S0tWRIugomcaDFm3kVx8m87";
+        public const string K = "acURfqHEFCaYGE/8uBKSlnDg5gB9ttmUg4DRbPh1jsM=";
+    }
+}
