@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -13,6 +12,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Globals;
 using Npgsql;
+using Valrovio.Framework.Installation;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -100,12 +100,12 @@ namespace InstallDatabase.Tests
         public void UninstallInstance_DropsTheInstance()
         {
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
-            Shell("bash", Path.Combine(stubs, "install-instance.sh") + " ScheduFlowTest");
+            DBInstallation.Run("bash", Path.Combine(stubs, "install-instance.sh") + " ScheduFlowTest");
             settings["DB.INSTANCENAME"] = "ScheduFlowTest";
 
             Assert.Equal(0, Run("UNINSTALLINSTANCE"));
 
-            Assert.DoesNotContain(" ScheduFlowTest ", Shell("pg_lsclusters", "-h"));
+            Assert.DoesNotContain(" ScheduFlowTest ", DBInstallation.Run("pg_lsclusters", "-h"));
         }
 
         [Theory]
@@ -142,7 +142,7 @@ namespace InstallDatabase.Tests
         [Fact]
         public void Install_WhenTheServerMayNotWriteThePath_RollsBackAndReportsIt()
         {
-            Shell("chmod", "700 " + path);
+            DBInstallation.Run("chmod", "700 " + path);
 
             Run("INSTALL", path);
 
@@ -231,22 +231,6 @@ namespace InstallDatabase.Tests
                 aes.Key = (byte[])settings["REGISTRATION.KEY"];
                 aes.IV = trialKey.Take(16).ToArray();
                 return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(trialKey, 16, trialKey.Length - 16));
-            }
-        }
-
-        private static string Shell(string FileName, string Arguments)
-        {
-            ProcessStartInfo info = new ProcessStartInfo(FileName, Arguments);
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            using (Process process = Process.Start(info))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, FileName + " " + Arguments + ": " + error);
-                return output;
             }
         }
 
