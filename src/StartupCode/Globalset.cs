@@ -343,11 +343,13 @@ namespace GlobalSet
 {
     /// <summary>
     /// The application's database login and the key of its scripts and registration.
+    /// The login's password is the setting DB.PWD in the program's configuration file (App.config).
     /// </summary>
     public static class GlobalSet
     {
         public const string U = "ScheduFlowUser";
-        public const string P = "2S0tWRIugomcaDFm3kVx8m87";
+        public static readonly string P = System.Configuration.ConfigurationManager.OpenExeConfiguration(
+            typeof(GlobalSet).Assembly.Location).AppSettings.Settings["DB.PWD"].Value;
         public const string K = "acURfqHEFCaYGE/8uBKSlnDg5gB9ttmUg4DRbPh1jsM=";
     }
 }
