@@ -135,6 +135,8 @@ namespace InstallDatabase
 
                                         Logger.PostToWebAndEventLog(EventLogEntryType.Error
                                             , AppConfiguration.Get("APP.TITLE")  + " server could not be connected to. It is being blocked by malware or a third party application such as a firewall.");
+                                        Logger.PostToEventLog(EventLogEntryType.Information, AppConfiguration.Get("APP.TITLE") + " Installer Exiting...");
+                                        return -5;
 
                                     }
                                 }
@@ -191,9 +193,9 @@ namespace InstallDatabase
                         {
                             fullpath = FilesAndPaths.ConvertToFullPath(args[1]);
                             
-                            Uninstall(fullpath);
+                            bool uninstalled = Uninstall(fullpath);
                             Logger.PostToEventLog(EventLogEntryType.Information, AppConfiguration.Get("APP.TITLE") + " Installer Exiting...");
-                            return 0;
+                            return uninstalled ? 0 : -100;
                         }
                         catch (Exception ex)
                         {
@@ -257,6 +259,7 @@ namespace InstallDatabase
                     }
 
                     ReportRollback();
+                    return false;
                 }
 
                 //RE Enable Trial Key

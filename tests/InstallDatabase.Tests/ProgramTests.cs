@@ -86,6 +86,9 @@ namespace InstallDatabase.Tests
         public void Uninstall_ReportsTheReasonAndTakesEverythingAway()
         {
             Assert.Equal(0, Run("INSTALL", path));
+            settings["DB.INSTALLPWD"] = "not the install password";
+            Assert.Equal(-100, Run("UNINSTALL", path));
+            settings["DB.INSTALLPWD"] = saved["DB.INSTALLPWD"];
 
             Assert.Equal(0, Run("UNINSTALL", path));
 
@@ -140,11 +143,20 @@ namespace InstallDatabase.Tests
         }
 
         [Fact]
+        public void Install_WhenNeitherLoginReachesTheServer_StopsBeforeInstalling()
+        {
+            settings["DB.INSTALLPWD"] = "not the install password";
+
+            Assert.Equal(-5, Run("INSTALL", path));
+            Assert.Empty(reports);
+        }
+
+        [Fact]
         public void Install_WhenTheServerMayNotWriteThePath_RollsBackAndReportsIt()
         {
             DBInstallation.Run("chmod", "700 " + path);
 
-            Run("INSTALL", path);
+            Assert.Equal(-3, Run("INSTALL", path));
 
             Assert.Equal(0L, Leftovers());
             Assert.False(Directory.Exists(folder));
