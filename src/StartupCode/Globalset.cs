@@ -122,8 +122,8 @@ namespace Globals
             me.Value["DB.SERVERNAME"] = System.Environment.MachineName;
             me.Value["DB.DATABASE"] = "ScheduFlow";
             me.Value["DB.INSTANCENAME"] = "ScheduFlow12";
-            me.Value["DB.USER"] = GlobalSet.GlobalSet.U;
-            me.Value["DB.PWD"] = GlobalSet.GlobalSet.P;
+            me.Value["DB.USER"] = GlobalSet.GlobalSet.User;
+            me.Value["DB.PWD"] = GlobalSet.GlobalSet.Password;
             me.Value["DB.TIMEOUT"] = 20;
             me.Value["DB.NETWORKLIBRARY"] = "DBMSSOCN";
             me.Value["DB.ENCRYPT"] = true;
@@ -347,8 +347,8 @@ namespace GlobalSet
     /// </summary>
     public static class GlobalSet
     {
-        public const string U = "ScheduFlowUser";
-        public static readonly string P = System.Configuration.ConfigurationManager.OpenExeConfiguration(
+        public const string User = "ScheduFlowUser";
+        public static readonly string Password = System.Configuration.ConfigurationManager.OpenExeConfiguration(
             typeof(GlobalSet).Assembly.Location).AppSettings.Settings["DB.PWD"].Value;
         public const string K = "acURfqHEFCaYGE/8uBKSlnDg5gB9ttmUg4DRbPh1jsM=";
     }
